@@ -409,15 +409,12 @@ namespace Renlaren
                                     XmlNodeList costs = campaignStatus.GetElementsByTagName("cost");
                                     foreach (XmlNode costNode in costs)
                                     {
-                                        // Each non-empty <cost> value has its dot replaced by a
-                                        // comma before decimal.Parse, which uses the server's
-                                        // current culture. "0.045" becomes "0,045"; that reads as
-                                        // 0.045 under a culture whose decimal separator is a
-                                        // comma, and parses differently or fails under one that
-                                        // uses a dot. A parse failure goes to the catch and is
-                                        // returned as an error reply.
+                                        // Each non-empty <cost> value is read as the gateway writes
+                                        // it, with a dot, whatever the server's culture. A parse
+                                        // failure goes to the catch and is returned as an error
+                                        // reply.
                                         if (!string.IsNullOrEmpty(costNode.InnerText))
-                                            cost = cost + decimal.Parse(costNode.InnerText.Replace('.',','));
+                                            cost = cost + decimal.Parse(costNode.InnerText, System.Globalization.CultureInfo.InvariantCulture);
                                     }
                                     // Activities are created only when the real run returns "000".
                                     // A simulation never reaches this block.

@@ -164,9 +164,6 @@ namespace Renlaren
                 int smsType = -1;
                 if (renlarenSMS.renlaren_smstype != null)
                     smsType = renlarenSMS.renlaren_smstype.Value;
-                // The status Value is read without a null check, so an SMS with no status throws.
-                // The catch below turns that into the returned message.
-                int state = renlarenSMS.renlaren_status.Value;
 
                 if (String.IsNullOrEmpty(number))
                 {
@@ -1064,21 +1061,19 @@ namespace Renlaren
                         errors.AppendChild(error);
 
                         XmlElement name = doc.CreateElement(string.Empty, "name", string.Empty);
-                        // InnerText escapes its content, so the CDATA markers are stored as
-                        // escaped text and do not create a real CDATA section.
-                        name.InnerText = string.Format("<![CDATA[{0}]]>", recipientSMS.Name);
+                        name.AppendChild(doc.CreateCDataSection(recipientSMS.Name));
                         error.AppendChild(name);
 
                         XmlElement number = doc.CreateElement(string.Empty, "number", string.Empty);
-                        number.InnerText = string.Format("<![CDATA[{0}]]>", recipientSMS.Number);
+                        number.AppendChild(doc.CreateCDataSection(recipientSMS.Number));
                         error.AppendChild(number);
 
                         XmlElement message = doc.CreateElement(string.Empty, "message", string.Empty);
-                        message.InnerText = string.Format("<![CDATA[{0}]]>", recipientSMS.Message);
+                        message.AppendChild(doc.CreateCDataSection(recipientSMS.Message));
                         error.AppendChild(message);
 
                         XmlElement body = doc.CreateElement(string.Empty, "smsBody", string.Empty);
-                        body.InnerText = string.Format("<![CDATA[{0}]]>", recipientSMS.SMSBody);
+                        body.AppendChild(doc.CreateCDataSection(recipientSMS.SMSBody));
                         error.AppendChild(body);
 
                         if (lcid == 1036)
