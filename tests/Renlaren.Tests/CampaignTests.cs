@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Text;
 using System.Xml;
 using Microsoft.Xrm.Sdk;
 using Xunit;
@@ -14,9 +16,14 @@ namespace Renlaren.Tests
             return doc;
         }
 
-        private string ExecuteCampaign(bool simulation)
+        private string ExecuteCampaign(bool simulation, Guid? campaign = null)
         {
-            return Request("<method>ExecuteCampaign</method><campaignId>" + Campaign + "</campaignId><simulation>" + simulation.ToString().ToLower() + "</simulation><lcid>1036</lcid>");
+            return Request("<method>ExecuteCampaign</method><campaignId>" + (campaign ?? Campaign) + "</campaignId><simulation>" + simulation.ToString().ToLower() + "</simulation><lcid>1036</lcid>");
+        }
+
+        private string Action(string action, Guid? campaign = null)
+        {
+            return Request("<method>ExecuteCampaignAction</method><campaignId>" + (campaign ?? Campaign) + "</campaignId><action>" + action + "</action><lcid>1036</lcid>");
         }
 
         [Fact]
@@ -46,6 +53,43 @@ namespace Renlaren.Tests
             var note = Assert.Single(Records("annotation"));
             Assert.Equal(Campaign, note.GetAttributeValue<EntityReference>("objectid").Id);
             Assert.Equal("text/xml", note["mimetype"]);
+        }
+    
+        [Fact]
+        public void StatusTellsAnUnknownCampaignFromOneReadyToSend()
+        {
+            Assert.Equal("<response><errorcode>131</errorcode><status>Campagne non soumise</status></response>", Action("status"));
+
+            ExecuteCampaign(false);
+
+            Assert.Equal("<response><errorcode>000</errorcode><status>Campagne prête à l'envoi</status></response>", Action("status"));
+        }
+
+        [Fact]
+        public void ACampaignGoesInPartsOf400WithOnlyTheLastMarkedFinished()
+        {
+            var campaign = Service.Create(new Entity("campaign")
+            {
+                ["ownerid"] = new EntityReference("systemuser", User),
+                ["renlaren_body"] = "Bonjour [firstname]",
+                ["renlaren_smstype"] = new OptionSetValue(353770000),
+            });
+            var list = Service.Create(new Entity("list") { ["membertype"] = 2 });
+            Service.Create(new Entity("campaignitem") { ["campaignid"] = new EntityReference("campaign", campaign), ["entityid"] = list });
+            for (int i = 0; i < 401; i++)
+            {
+                var contact = Service.Create(new Entity("contact") { ["firstname"] = "C" + i, ["mobilephone"] = "+4479" + i.ToString("D8") });
+                Service.Create(new Entity("listmember") { ["listid"] = new EntityReference("list", list), ["entityid"] = new EntityReference("contact", contact) });
+            }
+
+            Assert.Equal("000", Xml(ExecuteCampaign(false, campaign)).SelectSingleNode("/response/errorcode").InnerText);
+            var note = Records("annotation").Single(n => n.GetAttributeValue<EntityReference>("objectid").Id == campaign);
+            var trace = Xml(Encoding.UTF8.GetString(Convert.FromBase64String((string)note["documentbody"])));
+            Assert.Equal(2, trace.SelectNodes("/Results/renlaren").Count);
+
+            Action("send", campaign);
+
+            Assert.Equal(StartCredit - 401 * Gateway.PricePerRecipient, Gateway.Credit);
         }
     }
 }
