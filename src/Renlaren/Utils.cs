@@ -977,7 +977,7 @@ namespace Renlaren
                         {
                             break;
                         }
-                        allTels.Add(recipientsSMS[j].Number);
+                        allTels.Add(HttpUtility.UrlEncode(recipientsSMS[j].Number));
                         // First and last name lists only get an entry when the recipient has that
                         // field. So these lists can end up shorter than the number list, and their
                         // positions then stop matching the numbers.

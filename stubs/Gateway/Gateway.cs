@@ -15,6 +15,9 @@ public class Gateway
 
     public decimal Credit { get; private set; }
 
+    /// <summary>Each message delivered, as "number: text".</summary>
+    public List<string> Delivered { get; } = new List<string>();
+
     private class Campaign
     {
         public List<IFormCollection> Parts = new List<IFormCollection>();
@@ -105,7 +108,7 @@ public class Gateway
             if (cost > Credit) return Code("104");
             Credit -= cost;
             foreach (string number in recipients)
-                Console.WriteLine("SMS to " + number + ": " + form["sms_text"]);
+                Deliver(number, form["sms_text"]);
             return Code("000", Cost(cost));
         }
     }
@@ -151,11 +154,17 @@ public class Gateway
                         .Replace("{ch1}", Item(part, "sms_fields_1", i))
                         .Replace("{ch2}", Item(part, "sms_fields_2", i))
                         .Replace("{ch3}", Item(part, "sms_fields_3", i));
-                    Console.WriteLine("SMS to " + numbers[i] + ": " + text);
+                    Deliver(numbers[i], text);
                 }
             }
             return Code("000", Cost(cost));
         }
+    }
+
+    private void Deliver(string number, string text)
+    {
+        Delivered.Add(number + ": " + text);
+        Console.WriteLine("SMS to " + number + ": " + text);
     }
 
     private static string Item(IFormCollection form, string name, int index)

@@ -66,6 +66,20 @@ namespace Renlaren.Tests
         }
 
         [Fact]
+        public void SendingTheCollectedCampaignDeliversEachRecipientsFilledText()
+        {
+            ExecuteCampaign(false);
+
+            Assert.Equal("<?xml version=\"1.0\" encoding=\"UTF-8\"?><renlaren><error_code>000</error_code><cost>0.195</cost></renlaren>", Action("send"));
+            Assert.Equal(new[]
+            {
+                "+33612345678: Bonjour Ann Martin, -20% ce week-end à Lyon.",
+                "+33698765432: Bonjour Bob Durand, -20% ce week-end à Paris.",
+                "0611223344: Bonjour Chloé Petit, -20% ce week-end à .",
+            }, Gateway.Delivered);
+        }
+
+        [Fact]
         public void ACampaignGoesInPartsOf400WithOnlyTheLastMarkedFinished()
         {
             var campaign = Service.Create(new Entity("campaign")
