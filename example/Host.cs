@@ -18,8 +18,8 @@ namespace Example
     /// </summary>
     public class Host
     {
-        public const int PreOperation = 20;
-        public const int PostOperation = 40;
+        private const int PreOperation = 20;
+        private const int PostOperation = 40;
 
         private static readonly (string Message, string Entity, int Stage, Type Plugin)[] Steps =
         {
@@ -57,7 +57,7 @@ namespace Example
         /// Runs the request's pre-operation steps, the request, then its post-operation steps; returns
         /// the output parameters as the post-operation steps leave them.
         /// </summary>
-        public ParameterCollection Execute(OrganizationRequest request, string entityName)
+        private ParameterCollection Execute(OrganizationRequest request, string entityName)
         {
             XrmFakedPluginExecutionContext context = Organization.Context.GetDefaultPluginContext();
             context.MessageName = request.RequestName;
