@@ -9,6 +9,16 @@ public class Gateway
 {
     public const decimal PricePerRecipient = 0.065m;
 
+    /// <summary>The campaign text's placeholders and the list that fills each, one value per recipient.</summary>
+    private static readonly (string Name, string Field)[] Placeholders =
+    {
+        ("{nom}", "recipients_last_names"),
+        ("{prenom}", "recipients_first_names"),
+        ("{ch1}", "sms_fields_1"),
+        ("{ch2}", "sms_fields_2"),
+        ("{ch3}", "sms_fields_3"),
+    };
+
     private readonly string login;
     private readonly string apiKey;
     private readonly Dictionary<string, Campaign> campaigns = new Dictionary<string, Campaign>();
@@ -146,14 +156,12 @@ public class Gateway
             foreach (IFormCollection part in campaign.Parts)
             {
                 string[] numbers = List(part, "sms_recipients");
+                string[][] fields = Placeholders.Select(p => List(part, p.Field)).ToArray();
                 for (int i = 0; i < numbers.Length; i++)
                 {
-                    string text = part["sms_text"].ToString()
-                        .Replace("{nom}", Item(part, "recipients_last_names", i))
-                        .Replace("{prenom}", Item(part, "recipients_first_names", i))
-                        .Replace("{ch1}", Item(part, "sms_fields_1", i))
-                        .Replace("{ch2}", Item(part, "sms_fields_2", i))
-                        .Replace("{ch3}", Item(part, "sms_fields_3", i));
+                    string text = part["sms_text"];
+                    for (int f = 0; f < Placeholders.Length; f++)
+                        text = text.Replace(Placeholders[f].Name, i < fields[f].Length ? fields[f][i] : string.Empty);
                     Deliver(numbers[i], text);
                 }
             }
@@ -165,11 +173,5 @@ public class Gateway
     {
         Delivered.Add(number + ": " + text);
         Console.WriteLine("SMS to " + number + ": " + text);
-    }
-
-    private static string Item(IFormCollection form, string name, int index)
-    {
-        string[] values = List(form, name);
-        return index < values.Length ? values[index] : string.Empty;
     }
 }
