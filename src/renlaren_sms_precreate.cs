@@ -39,7 +39,7 @@ public class renlaren_sms_precreate : IPlugin
         {
             string name = string.Empty;
 
-            if (entity.Attributes.Contains("renlaren_body"))
+            if (entity.Attributes.Contains("renlaren_body") && entity.Attributes["renlaren_body"] != null)
             {
                 // A 25-character body gives its first 20 characters plus "...", so 23 characters
                 // in all. A body of 20 characters or fewer is copied whole.

@@ -389,11 +389,10 @@ namespace Renlaren
                                 string simul = doc.SelectSingleNode("params/simulation").InnerText;
                                 int langueId = int.Parse(doc.SelectSingleNode("params/lcid").InnerText);
                                 Boolean simulation = true;
-                                // TryParse sets simulation to false whenever the text is not
-                                // "true" or "false" (case-insensitive), so the initial true does
-                                // not survive an unparsable value. Anything other than "true"
-                                // therefore runs the campaign for real.
-                                Boolean.TryParse(simul, out simulation);
+                                // Only "false" (case-insensitive) runs the campaign for real;
+                                // an unparsable value keeps the simulation.
+                                if (!Boolean.TryParse(simul, out simulation))
+                                    simulation = true;
                                 
                                 string text = Utils.ExecuteCampaign(new Guid(campaignId), octoContext, service,  simulation, langueId);
 

@@ -722,8 +722,8 @@ namespace Renlaren
                 }
             }
 
-            // Possibility to optimize by executing this once per entity type
-            IList<KeyValuePair<string, AttributeTypeCode>> entityTypes = GetEntityTypes(GetEntityType(memberTypes[0]), service);
+            // The metadata is read once per entity type among the recipients
+            IDictionary<string, IList<KeyValuePair<string, AttributeTypeCode>>> entityTypes = recipients.Select(r => r.LogicalName).Distinct().ToDictionary(n => n, n => GetEntityTypes(n, service));
 
             IList<SimulationResult> recipientsSMS = new List<SimulationResult>();
 
@@ -735,7 +735,7 @@ namespace Renlaren
             {
                 // Recipients failing validation are still turned into SMS records. Their Valid
                 // flag is not checked in this loop.
-                SimulationResult smsForRecipient = SimulateSMSForDestinataire(recipient, campaign.renlaren_body, context, service, entityTypes, lcid, smsType);
+                SimulationResult smsForRecipient = SimulateSMSForDestinataire(recipient, campaign.renlaren_body, context, service, entityTypes[recipient.LogicalName], lcid, smsType);
                 recipientsSMS.Add(smsForRecipient);
             }
 
@@ -831,8 +831,8 @@ namespace Renlaren
                 }
             }
 
-            // Possibility to optimize by executing this once per entity type
-            IList<KeyValuePair<string, AttributeTypeCode>> entityTypes = GetEntityTypes(GetEntityType(memberTypes[0]), service);
+            // The metadata is read once per entity type among the recipients
+            IDictionary<string, IList<KeyValuePair<string, AttributeTypeCode>>> entityTypes = recipients.Select(r => r.LogicalName).Distinct().ToDictionary(n => n, n => GetEntityTypes(n, service));
 
             IList<SimulationResult> recipientsSMS = new List<SimulationResult>();
 
@@ -842,7 +842,7 @@ namespace Renlaren
 
             foreach (Entity recipient in recipients)
             {
-                SimulationResult smsForRecipient = SimulateSMSForDestinataire(recipient, campaign.renlaren_body, context, service, entityTypes, lcid, smsType);
+                SimulationResult smsForRecipient = SimulateSMSForDestinataire(recipient, campaign.renlaren_body, context, service, entityTypes[recipient.LogicalName], lcid, smsType);
                 recipientsSMS.Add(smsForRecipient);
             }
 
@@ -982,18 +982,18 @@ namespace Renlaren
                         // field. So these lists can end up shorter than the number list, and their
                         // positions then stop matching the numbers.
                         if (recipientsSMS[j].Fields.Where(f => f.Key == "firstname").Count() > 0)
-                            allFirstName.Add(recipientsSMS[j].Fields.Where(f => f.Key == "firstname").First().Value);
+                            allFirstName.Add(HttpUtility.UrlEncode(recipientsSMS[j].Fields.Where(f => f.Key == "firstname").First().Value));
                         if (recipientsSMS[j].Fields.Where(f => f.Key == "lastname").Count() > 0)
-                            allLastName.Add(recipientsSMS[j].Fields.Where(f => f.Key == "lastname").First().Value);                            
+                            allLastName.Add(HttpUtility.UrlEncode(recipientsSMS[j].Fields.Where(f => f.Key == "lastname").First().Value));                            
                         // Each extra field is read with First(), which throws when the key is
                         // missing. Every recipient's Fields list is built from the same campaign
                         // body, so each extracted field name is present for every recipient.
                         if (smsFields1Name != string.Empty)
-                            allField1.Add(recipientsSMS[j].Fields.Where(f => f.Key == smsFields1Name).First().Value);
+                            allField1.Add(HttpUtility.UrlEncode(recipientsSMS[j].Fields.Where(f => f.Key == smsFields1Name).First().Value));
                         if (smsFields2Name != string.Empty)
-                            allField2.Add(recipientsSMS[j].Fields.Where(f => f.Key == smsFields2Name).First().Value);
+                            allField2.Add(HttpUtility.UrlEncode(recipientsSMS[j].Fields.Where(f => f.Key == smsFields2Name).First().Value));
                         if (smsFields3Name != string.Empty)
-                            allField3.Add(recipientsSMS[j].Fields.Where(f => f.Key == smsFields3Name).First().Value);
+                            allField3.Add(HttpUtility.UrlEncode(recipientsSMS[j].Fields.Where(f => f.Key == smsFields3Name).First().Value));
                     }
                     
                     sms.set_sms_recipients(allTels.ToArray());
@@ -1281,16 +1281,26 @@ namespace Renlaren
         {
             IList<Entity> destinataires = new List<Entity>();
 
-            // A dynamic list (one with a fetch query) is run live. A static list loads each member
-            // with all columns, one request per member.
+            // A dynamic list (one with a fetch query) is run live, page by page until the last. A
+            // static list loads each member with all columns, one request per member.
             if (list.Query != null)
             {
-                EntityCollection results = service.RetrieveMultiple(new FetchExpression(list.Query));
-                foreach (Entity e in results.Entities)
+                XmlDocument fetch = new XmlDocument();
+                fetch.LoadXml(list.Query);
+                EntityCollection results;
+                int page = 1;
+                do
                 {
-                    Entity destinataire = e;
-                    destinataires.Add(destinataire);
-                }
+                    fetch.DocumentElement.SetAttribute("page", (page++).ToString());
+                    results = service.RetrieveMultiple(new FetchExpression(fetch.OuterXml));
+                    foreach (Entity e in results.Entities)
+                    {
+                        Entity destinataire = e;
+                        destinataires.Add(destinataire);
+                    }
+                    if (results.PagingCookie != null)
+                        fetch.DocumentElement.SetAttribute("paging-cookie", results.PagingCookie);
+                } while (results.MoreRecords);
             }
             else
             {
@@ -1340,9 +1350,8 @@ namespace Renlaren
                 return "353770004";
             else
             {
-                // When lists exist but none has a member type, memberTypes is empty and indexing
-                // it throws.
-                switch (memberTypes[0])
+                // When lists exist but none has a member type, the type is unknown (0).
+                switch (memberTypes.FirstOrDefault())
                 {
                     case 1:
                         return "353770002";

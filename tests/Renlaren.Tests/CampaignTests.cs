@@ -41,6 +41,50 @@ namespace Renlaren.Tests
         }
 
         [Fact]
+        public void AnUnreadableSimulationFlagStillSimulates()
+        {
+            var reply = Xml(Request("<method>ExecuteCampaign</method><campaignId>" + Campaign + "</campaignId><simulation>1</simulation><lcid>1036</lcid>"));
+
+            Assert.Equal("simulationResult", reply.DocumentElement.Name);
+            Assert.Equal("text/csv", Assert.Single(Records("annotation"))["mimetype"]);
+        }
+
+        private Guid NewCampaign(string body, params Entity[] lists)
+        {
+            var campaign = Service.Create(new Entity("campaign")
+            {
+                ["ownerid"] = new EntityReference("systemuser", User),
+                ["renlaren_body"] = body,
+                ["renlaren_smstype"] = new OptionSetValue(353770000),
+            });
+            foreach (var list in lists)
+                Service.Create(new Entity("campaignitem") { ["campaignid"] = new EntityReference("campaign", campaign), ["entityid"] = Service.Create(list) });
+            return campaign;
+        }
+
+        [Fact]
+        public void ACampaignWithoutListsOrMemberTypesTakesEachRecipientsOwnFields()
+        {
+            Assert.Equal("0", Xml(ExecuteCampaign(true, NewCampaign("Bonjour"))).DocumentElement.GetAttribute("totalSmsCount"));
+
+            var untyped = new Entity("list", Guid.NewGuid());
+            var campaign = NewCampaign("Bonjour [firstname], votre numéro : [mobilephone]", untyped);
+            Service.Create(new Entity("listmember") { ["listid"] = untyped.ToEntityReference(), ["entityid"] = new EntityReference("contact", Bob) });
+
+            Assert.Equal("000", Xml(ExecuteCampaign(false, campaign)).SelectSingleNode("/response/errorcode").InnerText);
+            Action("send", campaign);
+            Assert.Equal(new[] { "+33698765432: Bonjour Bob, votre numéro : +33698765432" }, Gateway.Delivered);
+        }
+
+        [Fact]
+        public void ADynamicListIsReadToItsLastPage()
+        {
+            var campaign = NewCampaign("Bonjour", new Entity("list") { ["membertype"] = 2, ["query"] = "<fetch count=\"2\"><entity name=\"contact\"><all-attributes /></entity></fetch>" });
+
+            Assert.Equal("3", Xml(ExecuteCampaign(true, campaign)).DocumentElement.GetAttribute("totalSmsCount"));
+        }
+
+        [Fact]
         public void RealSendRecordsClosedActivitiesAndANoteAndAddsUpTheCosts()
         {
             var reply = Xml(ExecuteCampaign(false));

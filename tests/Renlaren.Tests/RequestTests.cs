@@ -116,6 +116,9 @@ namespace Renlaren.Tests
 
             var empty = Service.Create(new Entity("campaign"));
             Assert.Equal("<result><status>success</status><response>353770003</response></result>", TargetType(empty));
+
+            Service.Create(new Entity("campaignitem") { ["campaignid"] = new EntityReference("campaign", empty), ["entityid"] = Service.Create(new Entity("list")) });
+            Assert.Equal("<result><status>success</status><response>353770005</response></result>", TargetType(empty));
         }
     }
 }
