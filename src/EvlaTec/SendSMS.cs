@@ -87,7 +87,7 @@ namespace EvlaTec
 
                 string cleanSMSNumber = Utils.GetNumber(recipient.Id, recipient.LogicalName, _serviceContext);
                 string sender = config.renlaren_sender_campaign;
-                OptionSetValue smsType = new OptionSetValue(config.renlaren_smstype_campaign.Value);
+                OptionSetValue smsType = config.renlaren_smstype_campaign != null ? new OptionSetValue(config.renlaren_smstype_campaign.Value) : null;
 
                 sms.renlaren_body = cleanSMSBody;
                 sms.renlaren_destinataire = cleanSMSNumber;
@@ -102,6 +102,7 @@ namespace EvlaTec
                 // Send sms
                 SystemUser user = _serviceContext.CreateQuery<SystemUser>().Where(u => u.Id == workflowContext.UserId).FirstOrDefault();
                 string result = Utils.SendSMS(sms.Id, user, _serviceContext, config, 1036);
+                this.Response.Set(context, result);
 
                 // Update sms registration on CRM
                 renlaren_sms campaignSendResult = _serviceContext.CreateQuery<renlaren_sms>().Where(s => s.Id == sms.Id).FirstOrDefault();

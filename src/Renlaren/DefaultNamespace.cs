@@ -88,11 +88,12 @@ namespace Renlaren
                                 XmlDocument response = new XmlDocument();
                                 response.LoadXml(xml);
                                 string credit = string.Empty;
-                                // A missing /renlaren/credit node leaves credit empty, and the
-                                // reply still reports "success" with an empty <credit> element;
-                                // the existing note ties that case to a bad login.
+                                // Without a /renlaren/credit node (a bad login, say) the
+                                // gateway's error code is replied as an error.
                                 if (response.SelectSingleNode("/renlaren/credit") != null) // Sinon, mauvais login!
                                     credit = response.SelectSingleNode("/renlaren/credit").InnerText;
+                                else
+                                    throw new Exception(Utils.GetErrorDescription(response.SelectSingleNode("/renlaren/error_code").InnerText, int.Parse(lcidStr)));
 
                                 // Only the integer part is kept, whichever separator the service
                                 // uses: "152.75" and "152,75" both become "152". The comma check
@@ -226,10 +227,9 @@ namespace Renlaren
                                     foreach (AttMetaData metaData in attributesData)
                                     {
                                         ProxyRenlaren.renlaren_request entity = new ProxyRenlaren.renlaren_request();
-                                        // Names go into the XML without escaping. A display name
-                                        // containing "<" or "&" would make the result XML invalid
-                                        // for the client.
-                                        entity.renlaren_outputdata = string.Format("<result><logicalName>{0}</logicalName><displayName>{1}</displayName></result>", metaData.LogicalName, metaData.DisplayName);
+                                        // The display name is escaped, so a "<" or "&" in it
+                                        // keeps the result XML valid for the client.
+                                        entity.renlaren_outputdata = string.Format("<result><logicalName>{0}</logicalName><displayName>{1}</displayName></result>", metaData.LogicalName, System.Security.SecurityElement.Escape(metaData.DisplayName));
                                         entity.renlaren_requestId = Guid.NewGuid();
                                         nodes.Entities.Add(entity);
 

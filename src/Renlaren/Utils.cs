@@ -445,8 +445,8 @@ namespace Renlaren
                 case AttributeTypeCode.ManagedProperty:
                     break;
                 case AttributeTypeCode.Memo:
-                    // This removes the two-character sequence backslash-n, not real line breaks.
-                    fieldValue = entity.Attributes[fieldName].ToString().Replace("\\n","");
+                    // Line breaks are removed.
+                    fieldValue = entity.Attributes[fieldName].ToString().Replace("\r", "").Replace("\n", "");
                     break;
                 case AttributeTypeCode.Money:
                     decimal v6 = ((Money)entity.Attributes[fieldName]).Value;
@@ -739,6 +739,8 @@ namespace Renlaren
                 recipientsSMS.Add(smsForRecipient);
             }
 
+            string errors = string.Empty;
+
             foreach (SimulationResult recipientSMS in recipientsSMS)
             {
                 try
@@ -768,18 +770,15 @@ namespace Renlaren
                     request.EntityMoniker = new EntityReference() { Id = octoSMS.Id, LogicalName = octoSMS.LogicalName };
                     request.State = new OptionSetValue(1);
                     request.Status = new OptionSetValue(2);
-                    // Any failure for one recipient is swallowed, so the other SMS records are
-                    // still created. Errors are never reported, and the method always returns an
-                    // empty string.
+                    // A failure for one recipient does not stop the others: its message is
+                    // added to the errors returned.
                     SetStateResponse resp = (SetStateResponse)service.Execute(request);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    
+                    errors += e.Message + Environment.NewLine;
                 }
             }
-
-            string errors = string.Empty;
 
             return errors;
         }
@@ -918,8 +917,8 @@ namespace Renlaren
                 string smsFields2Name = string.Empty;
                 string smsFields3Name = string.Empty;
 
-                // Only the first occurrence of each name is removed, and lastname/firstname have
-                // their own gateway placeholders ({nom}, {prenom}). The first three other distinct
+                // Each name is listed once; lastname/firstname are taken out, having their own
+                // gateway placeholders ({nom}, {prenom}). The first three other distinct
                 // bracketed names found in the body are mapped to {ch1}..{ch3}. Any further fields
                 // stay as literal [name] text in the body.
                 campaignFields.Remove("lastname");
@@ -1199,7 +1198,8 @@ namespace Renlaren
                 foreach (Match m in re.Matches(text))
                 {
                     fieldName = m.ToString().Replace("[", "").Replace("]", "");
-                    fusionFields.Add(fieldName);
+                    if (!fusionFields.Contains(fieldName))
+                        fusionFields.Add(fieldName);
                 }
             }
 

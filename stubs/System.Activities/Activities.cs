@@ -43,6 +43,10 @@ namespace System.Activities
 
     public sealed class OutArgument<T> : Argument
     {
+        public void Set(CodeActivityContext context, T value)
+        {
+            context.Values[this] = value;
+        }
     }
 
     public sealed class WorkflowInvoker
