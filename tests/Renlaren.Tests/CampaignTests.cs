@@ -126,14 +126,8 @@ namespace Renlaren.Tests
         [Fact]
         public void ACampaignGoesInPartsOf400WithOnlyTheLastMarkedFinished()
         {
-            var campaign = Service.Create(new Entity("campaign")
-            {
-                ["ownerid"] = new EntityReference("systemuser", User),
-                ["renlaren_body"] = "Bonjour [firstname]",
-                ["renlaren_smstype"] = new OptionSetValue(353770000),
-            });
-            var list = Service.Create(new Entity("list") { ["membertype"] = 2 });
-            Service.Create(new Entity("campaignitem") { ["campaignid"] = new EntityReference("campaign", campaign), ["entityid"] = list });
+            var list = Guid.NewGuid();
+            var campaign = NewCampaign("Bonjour [firstname]", new Entity("list", list) { ["membertype"] = 2 });
             for (int i = 0; i < 401; i++)
             {
                 var contact = Service.Create(new Entity("contact") { ["firstname"] = "C" + i, ["mobilephone"] = "+4479" + i.ToString("D8") });
