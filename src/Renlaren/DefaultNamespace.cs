@@ -37,11 +37,11 @@ namespace Renlaren
                 // The service runs as the calling user, so metadata and records are limited to
                 // that user's privileges.
                 IOrganizationService service = factory.CreateOrganizationService(context.UserId);
-                ProxyRenlaren.ContextRenlaren octoContext = new ProxyRenlaren.ContextRenlaren(service);
+                ProxyRenlaren.ContextRenlaren renlarenContext = new ProxyRenlaren.ContextRenlaren(service);
                 // Only the first configuration record is used. Without one, the fallback branches
                 // throw NullReferenceException, which reaches the client as an error reply.
-                ProxyRenlaren.renlaren_configuration renlaren_Configuration = octoContext.CreateQuery<ProxyRenlaren.renlaren_configuration>().Select(c => c).FirstOrDefault();
-                ProxyRenlaren.SystemUser currentUser = octoContext.CreateQuery<ProxyRenlaren.SystemUser>().Where(u => u.Id == context.UserId).FirstOrDefault();
+                ProxyRenlaren.renlaren_configuration renlaren_Configuration = renlarenContext.CreateQuery<ProxyRenlaren.renlaren_configuration>().Select(c => c).FirstOrDefault();
+                ProxyRenlaren.SystemUser currentUser = renlarenContext.CreateQuery<ProxyRenlaren.SystemUser>().Where(u => u.Id == context.UserId).FirstOrDefault();
 
                 // The request XML must already be in SharedVariables under "InputXml", placed
                 // there by an earlier step of the same pipeline. If it is missing, doc is null and
@@ -61,7 +61,7 @@ namespace Renlaren
                             {
                                 XmlNode lcidNode = doc.SelectSingleNode("params/lcid");
                                 string lcidStr = lcidNode.InnerText;
-                                Renlaren.ConfigData _configData = new Renlaren.ConfigData(octoContext);
+                                Renlaren.ConfigData _configData = new Renlaren.ConfigData(renlarenContext);
                                 SMS SmsService = new SMS();
                                 // The user's own API key and login take precedence over the
                                 // organization configuration. Each value is chosen separately, so
@@ -254,7 +254,7 @@ namespace Renlaren
 
 
 
-                                string text = Renlaren.Utils.ApplyModelToString(new Guid(modelId), entityType, new Guid(entityId), octoContext, service);
+                                string text = Renlaren.Utils.ApplyModelToString(new Guid(modelId), entityType, new Guid(entityId), renlarenContext, service);
                                 // CDATA carries text with markup characters as is. Text that
                                 // itself contains "]]>" would still break it.
                                 text = string.Format("<![CDATA[{0}]]>", text);
@@ -276,7 +276,7 @@ namespace Renlaren
                             {
                                 string entityType = doc.SelectSingleNode("params/entityType").InnerText;
                                 string entityId = doc.SelectSingleNode("params/entityId").InnerText;
-                                string text = Utils.GetNumber(new Guid(entityId), entityType, octoContext);
+                                string text = Utils.GetNumber(new Guid(entityId), entityType, renlarenContext);
                                 text = string.Format("<![CDATA[{0}]]>", text);
 
 
@@ -300,12 +300,12 @@ namespace Renlaren
                             {
                                 string smsId = doc.SelectSingleNode("params/smsId").InnerText;
                                 int lcid = int.Parse(doc.SelectSingleNode("params/lcid").InnerText);
-                                string text = Utils.SendSMS(new Guid(smsId), currentUser, octoContext, null, lcid);
+                                string text = Utils.SendSMS(new Guid(smsId), currentUser, renlarenContext, null, lcid);
 
                                 // The record is read again after sending. FirstOrDefault returns
                                 // null for an unknown id, and the next assignment then throws
                                 // inside this try, so the caller gets an error reply.
-                                ProxyRenlaren.renlaren_sms sms = octoContext.CreateQuery<ProxyRenlaren.renlaren_sms>().Where(s => s.Id == new Guid(smsId)).FirstOrDefault();
+                                ProxyRenlaren.renlaren_sms sms = renlarenContext.CreateQuery<ProxyRenlaren.renlaren_sms>().Where(s => s.Id == new Guid(smsId)).FirstOrDefault();
 
                                 // "000" is the only code treated as sent. Any other value is
                                 // stored in renlaren_sendstatus and the record keeps its current
@@ -313,11 +313,11 @@ namespace Renlaren
                                 if (text != "000") 
                                 {
                                     sms.renlaren_sendstatus = text;
-                                    if (!octoContext.IsAttached(sms))
-                                        octoContext.Attach(sms);
+                                    if (!renlarenContext.IsAttached(sms))
+                                        renlarenContext.Attach(sms);
                                     
-                                    octoContext.UpdateObject(sms);
-                                    octoContext.SaveChanges();
+                                    renlarenContext.UpdateObject(sms);
+                                    renlarenContext.SaveChanges();
                                 }
                                 else
                                 {
@@ -327,11 +327,11 @@ namespace Renlaren
                                     // SetState fails, the status change is already saved.
                                     sms.renlaren_sendstatus = string.Empty;
                                     sms.renlaren_status = new OptionSetValue(353770001);
-                                    if (!octoContext.IsAttached(sms))
-                                        octoContext.Attach(sms);
+                                    if (!renlarenContext.IsAttached(sms))
+                                        renlarenContext.Attach(sms);
 
-                                    octoContext.UpdateObject(sms);
-                                    octoContext.SaveChanges();
+                                    renlarenContext.UpdateObject(sms);
+                                    renlarenContext.SaveChanges();
 
                                     SetStateRequest stateRequest = new SetStateRequest()
                                     {
@@ -364,7 +364,7 @@ namespace Renlaren
                             try
                             {
                                 string campaignId = doc.SelectSingleNode("params/campaignId").InnerText;
-                                string text = Utils.GetTargetType(new Guid(campaignId), octoContext);
+                                string text = Utils.GetTargetType(new Guid(campaignId), renlarenContext);
 
                                 EntityCollection nodes = new EntityCollection();
                                 ProxyRenlaren.renlaren_request entity = new ProxyRenlaren.renlaren_request();
@@ -394,7 +394,7 @@ namespace Renlaren
                                 if (!Boolean.TryParse(simul, out simulation))
                                     simulation = true;
                                 
-                                string text = Utils.ExecuteCampaign(new Guid(campaignId), octoContext, service,  simulation, langueId);
+                                string text = Utils.ExecuteCampaign(new Guid(campaignId), renlarenContext, service,  simulation, langueId);
 
                                 XmlDocument campaignStatus = new XmlDocument();
                                 campaignStatus.LoadXml(text);
@@ -419,7 +419,7 @@ namespace Renlaren
                                     // A simulation never reaches this block.
                                     if (error_code == "000")
                                     {
-                                        string orderSended = Utils.CreateSMSActivitiesFromCampaign(new Guid(campaignId), octoContext, service, langueId);
+                                        string orderSended = Utils.CreateSMSActivitiesFromCampaign(new Guid(campaignId), renlarenContext, service, langueId);
                                     }
                                     text = string.Format("<response><errorcode>{0}</errorcode><status>{1}</status><cost>{2}</cost></response>", error_code, result, cost.ToString());
                                 }
@@ -445,7 +445,7 @@ namespace Renlaren
 
                                 int langueId = int.Parse(doc.SelectSingleNode("params/lcid").InnerText);
 
-                                string text = Utils.ExecuteCampaignAction(new Guid(campaignId), action, octoContext, service);
+                                string text = Utils.ExecuteCampaignAction(new Guid(campaignId), action, renlarenContext, service);
 
                                 switch (action)
                                 {

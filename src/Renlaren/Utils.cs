@@ -745,21 +745,21 @@ namespace Renlaren
             {
                 try
                 {
-                    var octoSMS = new renlaren_sms();
-                    octoSMS.Id = Guid.NewGuid();
-                    octoSMS.RegardingObjectId = new EntityReference() { Id = recipientSMS.Destinataire.Id, LogicalName = recipientSMS.Destinataire.LogicalName };
+                    var renlarenSMS = new renlaren_sms();
+                    renlarenSMS.Id = Guid.NewGuid();
+                    renlarenSMS.RegardingObjectId = new EntityReference() { Id = recipientSMS.Destinataire.Id, LogicalName = recipientSMS.Destinataire.LogicalName };
 
-                    octoSMS.renlaren_body = recipientSMS.SMSBody;
-                    octoSMS.renlaren_destinataire = recipientSMS.Number;
-                    octoSMS.renlaren_sendstatus = string.Empty;
-                    octoSMS.renlaren_status = new OptionSetValue(353770001);
+                    renlarenSMS.renlaren_body = recipientSMS.SMSBody;
+                    renlarenSMS.renlaren_destinataire = recipientSMS.Number;
+                    renlarenSMS.renlaren_sendstatus = string.Empty;
+                    renlarenSMS.renlaren_status = new OptionSetValue(353770001);
                     // The subject is the first 20 characters of the body plus "...", so a
                     // 50-character body gives a 23-character subject. A shorter body is kept whole
                     // and still gets "...".
-                    octoSMS.Subject = (recipientSMS.SMSBody.Length > 20 ? recipientSMS.SMSBody.Substring(0, 20) : recipientSMS.SMSBody) + "...";
+                    renlarenSMS.Subject = (recipientSMS.SMSBody.Length > 20 ? recipientSMS.SMSBody.Substring(0, 20) : recipientSMS.SMSBody) + "...";
                     
 
-                    context.AddObject(octoSMS);
+                    context.AddObject(renlarenSMS);
 
                     // The record is saved before SetState because the state change needs an
                     // existing record id.
@@ -767,7 +767,7 @@ namespace Renlaren
 
 
                     SetStateRequest request = new SetStateRequest();
-                    request.EntityMoniker = new EntityReference() { Id = octoSMS.Id, LogicalName = octoSMS.LogicalName };
+                    request.EntityMoniker = new EntityReference() { Id = renlarenSMS.Id, LogicalName = renlarenSMS.LogicalName };
                     request.State = new OptionSetValue(1);
                     request.Status = new OptionSetValue(2);
                     // A failure for one recipient does not stop the others: its message is
@@ -857,11 +857,10 @@ namespace Renlaren
             if (!simulation)
             {
                 XmlDocument resultsSMSParts = new XmlDocument();
-                XmlDocument sendingError = new XmlDocument();
                 XmlDocument resultsSMSPartsTemp = new XmlDocument();
 
-                XmlElement el = sendingError.CreateElement(string.Empty, "Results", string.Empty);
-                sendingError.AppendChild(el);
+                XmlElement el = resultsSMSParts.CreateElement(string.Empty, "Results", string.Empty);
+                resultsSMSParts.AppendChild(el);
 
                 #region send form renlaren
                 // Recipients are sent by packets of 400 per request
@@ -911,7 +910,7 @@ namespace Renlaren
                 decimal convDec = Math.Ceiling(Convert.ToDecimal(recipientsSMS.Count()) / Convert.ToDecimal(packetSMS.ToString()));
                 // The batch count goes through a 16-bit conversion, so it must stay within Int16
                 // range; an overflowing count throws here rather than wrapping.
-                int decalage = Convert.ToInt16(convDec);
+                int packetCount = Convert.ToInt16(convDec);
 
                 string smsFields1Name = string.Empty;
                 string smsFields2Name = string.Empty;
@@ -945,7 +944,7 @@ namespace Renlaren
                 campaignBody = campaignBody.Replace("[lastname]", "{nom}");
                 campaignBody = campaignBody.Replace("[firstname]", "{prenom}");
 
-                for (int k = 0; k < decalage; k++)
+                for (int k = 0; k < packetCount; k++)
                 {
                     SMS sms = new SMS();
                     sms.set_user_login(HttpUtility.UrlEncode(userId));
@@ -1003,7 +1002,7 @@ namespace Renlaren
                     sms.set_sms_fields_3(allField3.ToArray());
                     // Only the last batch is flagged as finished. The same user batch id is put on
                     // every batch, so they are all parts of a single campaign on the gateway side.
-                    if (k == decalage - 1)
+                    if (k == packetCount - 1)
                         sms.set_finished(true);
 
                     allSMSs.Add(sms);
@@ -1021,11 +1020,11 @@ namespace Renlaren
                     // per batch, in sending order. A response that isn't XML throws and stops any
                     // remaining batches from being sent.
                     resultsSMSPartsTemp.LoadXml(result);
-                    XmlNode el2 = sendingError.ImportNode(resultsSMSPartsTemp.GetElementsByTagName("renlaren")[0], true);
-                    sendingError.GetElementsByTagName("Results")[0].AppendChild(el2);
+                    XmlNode el2 = resultsSMSParts.ImportNode(resultsSMSPartsTemp.GetElementsByTagName("renlaren")[0], true);
+                    resultsSMSParts.GetElementsByTagName("Results")[0].AppendChild(el2);
                 }
 
-                Trace = sendingError.OuterXml;
+                Trace = resultsSMSParts.OuterXml;
                 #endregion
             }
 
