@@ -128,7 +128,7 @@ namespace EvlaTec
                         State = new OptionSetValue(1),
                         Status = new OptionSetValue(2)
                     };
-                    var response = (Microsoft.Crm.Sdk.Messages.SetStateResponse)service.Execute(request);
+                    service.Execute(request);
                 }
                 else
                 {

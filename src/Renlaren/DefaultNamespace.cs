@@ -135,12 +135,8 @@ namespace Renlaren
                                     EntityCollection nodes = new EntityCollection();
 
 
-                                    int i = 0;
                                     IList<AttMetaData> attributesData = new List<AttMetaData>();
 
-                                    List<KeyValuePair<string, string>> attrKeys = new List<KeyValuePair<string, string>>();
-
-                                    string att = string.Empty;
                                     foreach (Microsoft.Xrm.Sdk.Metadata.AttributeMetadata attrib in res.EntityMetadata.Attributes)
                                     {
                                         try
@@ -155,8 +151,7 @@ namespace Renlaren
 
                                             // Types left out here cannot be used as template
                                             // fields. An attribute with no AttributeType is
-                                            // skipped too, which also protects the later
-                                            // AttributeType.Value calls.
+                                            // skipped too.
                                             if (!attrib.AttributeType.HasValue
                                                 || attrib.AttributeType.Value == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.CalendarRules
                                                 || attrib.AttributeType.Value == Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.EntityName
@@ -174,49 +169,11 @@ namespace Renlaren
 
                                             if (displayName == string.Empty) displayName = attrib.DisplayName.LocalizedLabels[0].Label;
 
-                                            string description = string.Empty;
-                                            // A missing description is not an error; it stays
-                                            // empty.
-                                            try
-                                            {
-                                                description = attrib.Description.LocalizedLabels[0].Label;
-                                            }
-                                            catch
-                                            {
-                                            }
-                                            att = att + displayName + " : " + description + "/";
-
                                             attributesData.Add(new AttMetaData() { DisplayName = displayName, LogicalName = logicalName });
-                                            bool found = false;
-                                            // attrKeys keeps one sample logical name for each
-                                            // attribute type, the first one met. Only att and
-                                            // attVal read it.
-                                            for (int j = 0; j < attrKeys.Count(); j++)
-                                            {
-
-                                                if (attrKeys[j].Key == attrib.AttributeType.Value.ToString())
-                                                {
-                                                    found = true;
-                                                    break;
-                                                }
-                                            }
-
-                                            if (!found)
-                                            {
-                                                KeyValuePair<string, string> valuesPair = new KeyValuePair<string, string>(attrib.AttributeType.Value.ToString(), attrib.LogicalName);
-                                                attrKeys.Add(valuesPair);
-                                            }
-                                            i++;
                                         }
                                         catch (Exception exp)
                                         {
-                                            string s = "";
                                         }
-                                    }
-                                    string attVal = "";
-                                    foreach (KeyValuePair<string, string> attrKey in attrKeys)
-                                    {
-                                        attVal = attVal + "/" + attrKey.Value + ":" + attrKey.Key;
                                     }
 
 
@@ -343,7 +300,7 @@ namespace Renlaren
                                         State = new OptionSetValue(1),
                                         Status = new OptionSetValue(2)
                                     };
-                                    SetStateResponse stateSet = (SetStateResponse)service.Execute(stateRequest);
+                                    service.Execute(stateRequest);
                                 }
                                 EntityCollection nodes = new EntityCollection();
                                 ProxyRenlaren.renlaren_request entity = new ProxyRenlaren.renlaren_request();
@@ -419,7 +376,7 @@ namespace Renlaren
                                     // A simulation never reaches this block.
                                     if (error_code == "000")
                                     {
-                                        string orderSended = Utils.CreateSMSActivitiesFromCampaign(new Guid(campaignId), renlarenContext, service, langueId);
+                                        Utils.CreateSMSActivitiesFromCampaign(new Guid(campaignId), renlarenContext, service, langueId);
                                     }
                                     text = string.Format("<response><errorcode>{0}</errorcode><status>{1}</status><cost>{2}</cost></response>", error_code, result, cost.ToString());
                                 }

@@ -284,7 +284,6 @@ namespace Renlaren
                 string modelText = context.CreateQuery<renlaren_modelesms>().Where(m => m.Id == modelId).Select(m => m.renlaren_body).FirstOrDefault();
 
                 Entity entity = new Entity();
-                ProxyRenlaren.Contact contact = null;
                 switch (entityType)
                 {
                     case "account":
@@ -292,9 +291,6 @@ namespace Renlaren
                         break;
                     case "contact":
                         entity = context.CreateQuery<ProxyRenlaren.Contact>().Where(e => e.Id == entityGuid).FirstOrDefault();
-                        // The contact is fetched a second time into a separate variable that
-                        // nothing below reads.
-                        contact = context.CreateQuery<ProxyRenlaren.Contact>().Where(c => c.Id == entityGuid).FirstOrDefault();
                         break;
                     case "lead":
                         entity = context.CreateQuery<ProxyRenlaren.Lead>().Where(e => e.Id == entityGuid).FirstOrDefault();
@@ -315,7 +311,6 @@ namespace Renlaren
                     AttributeTypeCode? type = null;
                     String fieldName = String.Empty;
                     String fieldValue = String.Empty;
-                    String regardingValue = String.Empty;
 
                     fieldName = m.ToString().Replace("[", "").Replace("]", "");
 
@@ -696,19 +691,6 @@ namespace Renlaren
                     lists.Add(list);
             }
             
-            IList<int> memberTypes = new List<int>();
-            foreach (List list in lists)
-            {
-                // A list that is not a ProxyRenlaren.List comes out of the 'as' cast as null, and
-                // the next line throws.
-                var renlarenList = list as ProxyRenlaren.List;
-                if (renlarenList.MemberType.HasValue && !memberTypes.Contains((int)renlarenList.MemberType.Value))
-                    memberTypes.Add((int)renlarenList.MemberType.Value);
-            }
-
-            // Retrieve fusion fields names from campaign
-            IList<string> campaignFields = GetFusionFields(campaign.renlaren_body);
-
             IList<Entity> recipients = new List<Entity>();
 
             foreach (ProxyRenlaren.List list in lists)
@@ -772,7 +754,7 @@ namespace Renlaren
                     request.Status = new OptionSetValue(2);
                     // A failure for one recipient does not stop the others: its message is
                     // added to the errors returned.
-                    SetStateResponse resp = (SetStateResponse)service.Execute(request);
+                    service.Execute(request);
                 }
                 catch (Exception e)
                 {
@@ -804,14 +786,6 @@ namespace Renlaren
                 List list = context.CreateQuery<List>().Where(l => l.Id == item.EntityId).FirstOrDefault();
                 if (list != null)
                     lists.Add(list);
-            }
-
-            IList<int> memberTypes = new List<int>();
-            foreach (List list in lists)
-            {
-                var renlarenList = list as ProxyRenlaren.List;
-                if (renlarenList.MemberType.HasValue && !memberTypes.Contains((int)renlarenList.MemberType.Value))
-                    memberTypes.Add((int)renlarenList.MemberType.Value);
             }
 
             // Retrieve fusion fields names from campaign
@@ -1031,9 +1005,6 @@ namespace Renlaren
             if (simulation)
             {
                 #region Simulation
-                string successMessages = string.Empty;
-                string errorMessages = string.Empty;
-
                 StringBuilder resultsBuffer = new StringBuilder();                
 
                 XmlDocument doc = new XmlDocument();
@@ -1092,7 +1063,6 @@ namespace Renlaren
                 root.SetAttribute("errorCount", errorCount.ToString());
                 root.SetAttribute("successCount", successCount.ToString());
 
-                results.Append(errorMessages);
                 results.Append(resultsBuffer);
                                
                 Trace = doc.OuterXml;
@@ -1227,7 +1197,6 @@ namespace Renlaren
                 foreach (Match m in re.Matches(modeleText))
                 {
                     AttributeTypeCode? type = null;
-                    string field = string.Empty;
                     string fieldName = string.Empty;
                     string fieldValue = string.Empty;
 
@@ -1294,8 +1263,7 @@ namespace Renlaren
                     results = service.RetrieveMultiple(new FetchExpression(fetch.OuterXml));
                     foreach (Entity e in results.Entities)
                     {
-                        Entity destinataire = e;
-                        destinataires.Add(destinataire);
+                        destinataires.Add(e);
                     }
                     if (results.PagingCookie != null)
                         fetch.DocumentElement.SetAttribute("paging-cookie", results.PagingCookie);
@@ -1319,7 +1287,6 @@ namespace Renlaren
 
         public static string GetTargetType(Guid campaignId, OrganizationServiceContext context)
         {
-            var campaign = context.CreateQuery<Campaign>().Where(c => c.Id == campaignId).FirstOrDefault();
             IList<CampaignItem> campaignItems = context.CreateQuery<CampaignItem>().Where(i => i.CampaignId.Id == campaignId).ToList();
 
             IList<ProxyRenlaren.List> lists = new List<ProxyRenlaren.List>();
