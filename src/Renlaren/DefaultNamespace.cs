@@ -171,7 +171,7 @@ namespace Renlaren
 
                                             attributesData.Add(new AttMetaData() { DisplayName = displayName, LogicalName = logicalName });
                                         }
-                                        catch (Exception exp)
+                                        catch (Exception)
                                         {
                                         }
                                     }
@@ -424,7 +424,7 @@ namespace Renlaren
 
                                             text = string.Format("<response><errorcode>{0}</errorcode><status>{1}</status></response>", error_code, result);
                                         }
-                                        catch (Exception exp)
+                                        catch (Exception)
                                         {
                                         }
                                         break;

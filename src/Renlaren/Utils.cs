@@ -695,8 +695,7 @@ namespace Renlaren
 
             foreach (ProxyRenlaren.List list in lists)
             {
-                var renlarenList = list as ProxyRenlaren.List;
-                IList<Entity> listRecipients = GetDestinataires(renlarenList, context, service);
+                IList<Entity> listRecipients = GetDestinataires(list, context, service);
 
                 foreach (Entity recipient in listRecipients)
                 {
@@ -795,8 +794,7 @@ namespace Renlaren
 
             foreach (ProxyRenlaren.List list in lists)
             {
-                var renlarenList = list as ProxyRenlaren.List;
-                IList<Entity> listRecipients = GetDestinataires(renlarenList, context, service);
+                IList<Entity> listRecipients = GetDestinataires(list, context, service);
 
                 foreach (Entity recipient in listRecipients)
                 {
@@ -859,7 +857,7 @@ namespace Renlaren
                 // Mode "2" is used when the campaign has a start date and "1" when it does not.
                 // The same date is set as the sending date below.
                 string modeMsg = campaign.ActualStart.HasValue ? "2" : "1";
-                var datetime = campaign.ActualStart.HasValue ? (DateTime)campaign.ActualStart.Value : DateTime.MinValue;
+                var datetime = campaign.ActualStart.HasValue ? campaign.ActualStart.Value : DateTime.MinValue;
                 var transmissionTypes = "XXX";
                 string sender = campaign.renlaren_sender;
                 string modeTrans = "real";
@@ -881,7 +879,7 @@ namespace Renlaren
                 // recipients give ceil(950 / 400) = 3 batches, holding 400, 400 and 150 numbers.
                 // With zero recipients no batch is built, so nothing is sent and no batch gets
                 // flagged as finished.
-                decimal convDec = Math.Ceiling(Convert.ToDecimal(recipientsSMS.Count()) / Convert.ToDecimal(packetSMS.ToString()));
+                decimal convDec = Math.Ceiling(Convert.ToDecimal(recipientsSMS.Count()) / Convert.ToDecimal(packetSMS));
                 // The batch count goes through a 16-bit conversion, so it must stay within Int16
                 // range; an overflowing count throws here rather than wrapping.
                 int packetCount = Convert.ToInt16(convDec);
@@ -1307,9 +1305,8 @@ namespace Renlaren
 
             foreach (ProxyRenlaren.List list in lists)
             {
-                var renlarenList = list as ProxyRenlaren.List;
-                if (renlarenList.MemberType.HasValue && !memberTypes.Contains((int)renlarenList.MemberType.Value))
-                    memberTypes.Add((int)renlarenList.MemberType.Value);
+                if (list.MemberType.HasValue && !memberTypes.Contains(list.MemberType.Value))
+                    memberTypes.Add(list.MemberType.Value);
             }
 
             if (memberTypes.Count > 1)
