@@ -113,21 +113,6 @@ namespace Renlaren
         }
         #endregion
 
-        private static String GetEntityType(int entityType)
-        {
-            switch (entityType)
-            {
-                case 1:
-                    return "account";
-                case 2:
-                    return "contact";
-                case 4:
-                    return "lead";
-                default:
-                    return "other";
-            }
-        }
-
         public static void Log(String title, String description, OrganizationServiceContext context)
         {
         }
